@@ -28,6 +28,14 @@ namespace PelleTia.Tests
         }
 
         /// <summary>
+        /// 经 RoutesHelper 调用一个方法，返回应答 JSON
+        /// </summary>
+        private static JObject Call(string path, string method, object param = null)
+        {
+            return JObject.Parse(RoutesHelper.GetResponse("GET /" + path + "?part=" + Part(method, param) + "&total=1&sort=0"));
+        }
+
+        /// <summary>
         /// 经 socket 发给 WebServer，返回应答正文
         /// </summary>
         private static string Send(string request)
@@ -54,6 +62,16 @@ namespace PelleTia.Tests
             Assert.StartsWith("cb(", last);
             Assert.EndsWith(")", last);
             Assert.Equal("2.0.1", (string)JObject.Parse(last.Substring(3, last.Length - 4))["Result"]["Version"]);
+        }
+
+        [Fact]
+        public void FailedRequest_DoesNotSpoilTheNext()
+        {
+            JObject failed = Call("onecertx", "SOF_GetVersion", new { a = 1 });
+            JObject next = Call("onecertx", "SOF_GetVersion");
+
+            Assert.Contains("not found", (string)failed["ErrorMsg"]);
+            Assert.Equal("2.0.1", (string)next["Result"]["Version"]);
         }
     }
 }

@@ -117,6 +117,7 @@ namespace PelleTia
 
                 Console.WriteLine("发生错误GetResponse : {0} ", ex);
                 r.ErrorMsg = ex.Message;
+                sbReceive.Clear();
             }
             if (string.IsNullOrEmpty(callback))
             {
