@@ -75,6 +75,7 @@ namespace PelleTia.Tests
             Assert.StartsWith("cb(", last);
             Assert.EndsWith(")", last);
             Assert.Equal("2.0.1", (string)JObject.Parse(last.Substring(3, last.Length - 4))["Result"]["Version"]);
+            Assert.Equal("2.0.1", (string)JObject.Parse(RoutesHelper.GetResponse("GET /onecertx?part=" + part + "&total=1&sort=0&callback=%3Cb%3Ecb%3C%2Fb%3E"))["Result"]["Version"]);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 
 namespace PelleTia
@@ -53,7 +54,8 @@ namespace PelleTia
                     {
                         int intotal = int.Parse(tempDictionary["total"].ToString());
                         int insort = int.Parse(tempDictionary["sort"].ToString());
-                        if (tempDictionary.ContainsKey("callback"))
+                        //回调名只能是脚本函数名，否则按 JSON 返回
+                        if (tempDictionary.ContainsKey("callback") && Regex.IsMatch(tempDictionary["callback"], @"^[A-Za-z_$][\w$.]*$"))
                         {
                             callback = tempDictionary["callback"].ToString();
                         }
