@@ -9,6 +9,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.Pkcs;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace PelleTia.Tests
@@ -48,9 +49,9 @@ namespace PelleTia.Tests
         }
 
         /// <summary>
-        /// 经 socket 发给 WebServer，返回应答正文
+        /// 经 socket 发给 WebServer（later 稍后另发），返回应答正文
         /// </summary>
-        private static string Send(string request)
+        private static string Send(string request, string later = "")
         {
             using (TcpClient client = new TcpClient("127.0.0.1", Port))
             {
@@ -58,6 +59,11 @@ namespace PelleTia.Tests
                 NetworkStream stream = client.GetStream();
                 byte[] bytes = Encoding.ASCII.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);
+                if (later.Length > 0)
+                {
+                    Thread.Sleep(300);
+                    stream.Write(Encoding.ASCII.GetBytes(later));
+                }
                 string reply = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
                 return reply.Substring(reply.IndexOf("\r\n\r\n") + 4);
             }
@@ -93,7 +99,11 @@ namespace PelleTia.Tests
         {
             string reply = Send("POST /onecertx HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\npart=" + Part("SOF_GetVersion") + "&total=1&sort=0");
 
+            string body = "part=" + Part("SOF_GetVersion") + "&total=1&sort=0";
+            string late = Send("POST /onecertx HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n", body);
+
             Assert.Equal("2.0.1", (string)JObject.Parse(reply)["Result"]["Version"]);
+            Assert.Equal("2.0.1", (string)JObject.Parse(late)["Result"]["Version"]);
         }
 
         [Fact]

@@ -8,6 +8,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web;
 
@@ -177,6 +178,20 @@ namespace PelleTia
                             {
                                 //接收客户端连接过来的参数到bReceive数组中，从数组的第0项开始，每次接收bReceive.Length长度的字符
                                 i = mySocket.Receive(bReceive, bReceive.Length, 0);
+                                //POST 的正文可能分几次到达，按 Content-Length 收完
+                                string sHeader = Encoding.ASCII.GetString(bReceive, 0, i);
+                                int iHeaderEnd = sHeader.IndexOf("\r\n\r\n");
+                                Match mLength = Regex.Match(sHeader.Substring(0, Math.Max(iHeaderEnd, 0)), @"\r\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                                if (mLength.Success)
+                                {
+                                    int iTotal = iHeaderEnd + 4 + int.Parse(mLength.Groups[1].Value);
+                                    Array.Resize(ref bReceive, Math.Max(iTotal, bReceive.Length));
+                                    int iRead;
+                                    while (i < iTotal && (iRead = mySocket.Receive(bReceive, i, iTotal - i, 0)) > 0)
+                                    {
+                                        i += iRead;
+                                    }
+                                }
                             }
                             catch (SocketException SockEx)
                             {
