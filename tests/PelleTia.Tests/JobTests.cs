@@ -97,9 +97,8 @@ namespace PelleTia.Tests
         [Fact]
         public void WebServer_AnswersPostBody()
         {
-            string reply = Send("POST /onecertx HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\npart=" + Part("SOF_GetVersion") + "&total=1&sort=0");
-
             string body = "part=" + Part("SOF_GetVersion") + "&total=1&sort=0";
+            string reply = Send("POST /onecertx HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n" + body);
             string late = Send("POST /onecertx HTTP/1.1\r\nContent-Length: " + body.Length + "\r\n\r\n", body);
 
             Assert.Equal("2.0.1", (string)JObject.Parse(reply)["Result"]["Version"]);
