@@ -49,9 +49,9 @@ namespace PelleTia
             {
                 string param = objparam.ToString();
 
-                SOF_ExtSealFileParam sOF_Pkcs1StringParam = JsonConvert.DeserializeObject<SOF_ExtSealFileParam>(param);
+                SOF_ExtSealFileParam sOF_ExtSealFileParam = JsonConvert.DeserializeObject<SOF_ExtSealFileParam>(param);
 
-                return SOF.SOF_ExtSealFile(sOF_Pkcs1StringParam);
+                return SOF.SOF_ExtSealFile(sOF_ExtSealFileParam);
             }
             catch (Exception ex)
             {

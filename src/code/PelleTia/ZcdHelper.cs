@@ -48,9 +48,9 @@ namespace PelleTia
             {
                 string param = objparam.ToString().Replace("\n", "").Replace(" ", "").Replace("\t", "").Replace("\r", "");
 
-                var Hashtablestr = JsonConvert.DeserializeObject<Hashtable>(param);
+                var paramTable = JsonConvert.DeserializeObject<Hashtable>(param);
 
-                return SOF.SOF_DecryptSessionKeyFinal(Hashtablestr["bstrparams"].ToString());
+                return SOF.SOF_DecryptSessionKeyFinal(paramTable["bstrparams"].ToString());
             }
             catch (Exception ex)
             {
