@@ -37,7 +37,7 @@ namespace PelleTia
                 {
                     lisPort.Add(i);
                 }
-                GetAvalaiblePort();
+                GetAvailablePort();
                 myListener = new TcpListener(System.Net.IPAddress.Parse("127.0.0.1"), port);
                 //启动MyListen   
                 myListener.Start();
@@ -68,7 +68,7 @@ namespace PelleTia
             }
         }
 
-        public void GetAvalaiblePort()
+        public void GetAvailablePort()
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             List<int> usedPorts = new List<int>();
@@ -253,32 +253,31 @@ namespace PelleTia
                                     {
                                         string sRequest = sReceived.Substring(0, iStartPos - 1);
                                         string result = RoutesHelper.GetResponse(sRequest);
-                                        Byte[] errorValueBytes = Encoding.GetEncoding("UTF-8").GetBytes(result);
-                                        SendHeader(sHttpVersionRequest, sMIMEType, errorValueBytes.Length, " 200 OK", ref mySocket);
+                                        Byte[] resultValueBytes = Encoding.GetEncoding("UTF-8").GetBytes(result);
+                                        SendHeader(sHttpVersionRequest, sMIMEType, resultValueBytes.Length, " 200 OK", ref mySocket);
 
-                                        SendToBrowser(errorValueBytes, ref mySocket);
+                                        SendToBrowser(resultValueBytes, ref mySocket);
                                         mySocket.Close();
                                     }
                                     else
                                     {
                                         //POST方式 要截取参数 browser 不支持 所以转为get来处理
-                                        string strReceived = sReceived;
-                                        int valueStart = strReceived.IndexOf(sRequestType) + sRequestType.Length + 1;
-                                        int valueEnd = strReceived.LastIndexOf("HTTP") - valueStart - 1;
-                                        string strUrl = strReceived.Substring(valueStart, valueEnd);
+                                        int valueStart = sReceived.IndexOf(sRequestType) + sRequestType.Length + 1;
+                                        int valueLength = sReceived.LastIndexOf("HTTP") - valueStart - 1;
+                                        string strUrl = sReceived.Substring(valueStart, valueLength);
 
                                         //解析url和参数
-                                        string[] sRequestUrlcs = strReceived.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
+                                        string[] sRequestUrlcs = sReceived.Split(new string[] { "\r\n\r\n" }, StringSplitOptions.None);
                                         if (sRequestUrlcs.Length == 2)
                                         {
 
                                             string result = RoutesHelper.GetResponse(strUrl + "?" + sRequestUrlcs[1]);
 
-                                            Byte[] errorValueBytes = Encoding.GetEncoding("UTF-8").GetBytes(result);
+                                            Byte[] resultValueBytes = Encoding.GetEncoding("UTF-8").GetBytes(result);
 
-                                            SendHeader(sHttpVersionRequest, sMIMEType, errorValueBytes.Length, " 200 OK", ref mySocket);
+                                            SendHeader(sHttpVersionRequest, sMIMEType, resultValueBytes.Length, " 200 OK", ref mySocket);
 
-                                            SendToBrowser(errorValueBytes, ref mySocket);
+                                            SendToBrowser(resultValueBytes, ref mySocket);
                                             mySocket.Close();
                                         }
                                         else
