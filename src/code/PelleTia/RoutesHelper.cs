@@ -52,16 +52,16 @@ namespace PelleTia
                     }
                     if (tempDictionary.ContainsKey("part") && tempDictionary.ContainsKey("total") && tempDictionary.ContainsKey("sort"))
                     {
-                        int intotal = int.Parse(tempDictionary["total"].ToString());
-                        int insort = int.Parse(tempDictionary["sort"].ToString());
+                        int intotal = int.Parse(tempDictionary["total"]);
+                        int insort = int.Parse(tempDictionary["sort"]);
                         //回调名只能是脚本函数名，否则按 JSON 返回
                         if (tempDictionary.ContainsKey("callback") && Regex.IsMatch(tempDictionary["callback"], @"^[A-Za-z_$][\w$.]*$"))
                         {
-                            callback = tempDictionary["callback"].ToString();
+                            callback = tempDictionary["callback"];
                         }
                         if (intotal - 1 == insort)
                         {
-                            sbReceive.Append(tempDictionary["part"].ToString());
+                            sbReceive.Append(tempDictionary["part"]);
 
 
                             string paramStr = Base64Helper.DecodeBase64("utf-8", sbReceive.ToString());
@@ -101,7 +101,7 @@ namespace PelleTia
                         }
                         else
                         {
-                            sbReceive.Append(tempDictionary["part"].ToString());
+                            sbReceive.Append(tempDictionary["part"]);
                             r.Status = 2;           //being
                             r.ErrorCode = 0;
                         }
